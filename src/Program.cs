@@ -554,4 +554,399 @@ namespace CtbArabic
             return Zstd.ReadLE(s, start, len, 0, got) << (int)(-Off);
         }
     }
+
+    // Decodes one Zstandard frame (RFC 8878) into a buffer of known size.
+    static class Zstd
+    {
+        // Literal and match length codes past the direct ones (0-15 and 0-31): baseline and
+        // extra bits.
+        static readonly int[] LLBase = { 16, 18, 20, 22, 24, 28, 32, 40, 48, 64, 128, 256, 512, 1024, 2048, 4096, 8192, 16384, 32768, 65536 };
+        static readonly int[] LLBits = { 1, 1, 1, 1, 2, 2, 3, 3, 4, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
+        static readonly int[] MLBase = { 35, 37, 39, 41, 43, 47, 51, 59, 67, 83, 99, 131, 259, 515, 1027, 2051, 4099, 8195, 16387, 32771, 65539 };
+        static readonly int[] MLBits = { 1, 1, 1, 1, 2, 2, 3, 3, 4, 4, 5, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
+        // Sequence tables in the order literal lengths, offsets, match lengths: largest symbol,
+        // largest accuracy log and the predefined distribution.
+        static readonly int[] MaxSym = { 35, 31, 52 }, MaxLog = { 9, 8, 9 };
+        static readonly FseTable[] Predefined =
+        {
+            Fse(new[] { 4, 3, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 2, 1, 1, 1, 2, 2, 2, 2, 2, 2, 2, 2, 2, 3, 2, 1, 1, 1, 1, 1, -1, -1, -1, -1 }, 6),
+            Fse(new[] { 1, 1, 1, 1, 1, 1, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, -1, -1, -1, -1, -1 }, 5),
+            Fse(new[] { 1, 4, 3, 2, 2, 2, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1,
+                1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, -1, -1, -1, -1, -1, -1, -1 }, 6),
+        };
+
+        public static int HighBit(int v)
+        {
+            int n = -1;
+            for (; v > 0; v >>= 1) n++;
+            return n;
+        }
+
+        public static ulong ReadLE(byte[] s, int start, int len, long bitOff, int n)
+        {
+            if (n == 0) return 0UL;
+            if (n < 0 || n > 57 || bitOff < 0 || bitOff + n > len * 8L) throw Bad("read past the end of the data");
+            ulong v = 0;
+            for (long i = (bitOff + n - 1) >> 3; i >= bitOff >> 3; i--) v = v << 8 | s[start + i];
+            return (v >> (int)(bitOff & 7)) & ((1UL << n) - 1);
+        }
+
+        public static void Decompress(byte[] src, int off, int len, byte[] dst, int dOff, int dLen)
+        {
+            // Every read is checked against the frame's range; an index that still falls outside
+            // src means the caller's range was malformed.
+            try { Frame(src, off, off + len, dst, dOff, dOff + dLen); }
+            catch (IndexOutOfRangeException) { throw Bad("frame outside its buffer"); }
+        }
+
+        static void Frame(byte[] s, int p, int end, byte[] d, int dp, int dEnd)
+        {
+            Need(p, 5, end);
+            if (BitConverter.ToUInt32(s, p) != 0xFD2FB528) throw Bad("not a frame");
+            int fhd = s[p + 4];
+            if ((fhd & 8) != 0) throw Bad("reserved header bit");
+            bool single = (fhd & 0x20) != 0;
+            int fcs = fhd >> 6 == 0 ? (single ? 1 : 0) : 1 << (fhd >> 6);
+            // The window byte and the dictionary ID are skipped.
+            p += 5 + (single ? 0 : 1) + new[] { 0, 1, 2, 4 }[fhd & 3];
+            Need(p, fcs, end);
+            if (fcs > 0)
+            {
+                ulong size = 0;
+                for (int i = fcs - 1; i >= 0; i--) size = size << 8 | s[p + i];
+                if (fcs == 2) size += 256;
+                if (size != (ulong)(dEnd - dp)) throw Bad("content size differs");
+                p += fcs;
+            }
+            // The Huffman table, the sequence tables and the recent offsets carry over from block
+            // to block.
+            HufTable huf = null;
+            var tabs = new FseTable[3];
+            int[] rep = { 1, 4, 8 };
+            int d0 = dp;
+            bool last;
+            do
+            {
+                Need(p, 3, end);
+                int h = s[p] | s[p + 1] << 8 | s[p + 2] << 16, type = h >> 1 & 3, size = h >> 3;
+                last = (h & 1) != 0;
+                p += 3;
+                if (type == 3) throw Bad("reserved block type");
+                if (size > 1 << 17) throw Bad("block too large");
+                Need(p, type == 1 ? 1 : size, end);
+                if (type == 2)
+                {
+                    dp = Block(s, p, p + size, d, d0, dp, dEnd, ref huf, tabs, rep);
+                    p += size;
+                    continue;
+                }
+                if (size > dEnd - dp) throw Bad("output too long");
+                if (type == 0) Buffer.BlockCopy(s, p, d, dp, size);
+                else for (int i = 0; i < size; i++) d[dp + i] = s[p];
+                dp += size;
+                p += type == 1 ? 1 : size;
+            } while (!last);
+            // A content checksum is skipped.
+            if ((fhd & 4) != 0) Need(p, 4, end);
+            if (dp != dEnd) throw Bad("output too short");
+        }
+
+        static int Block(byte[] s, int p, int end, byte[] d, int d0, int dp, int dEnd, ref HufTable huf, FseTable[] tabs, int[] rep)
+        {
+            // Literals section: raw, RLE, Huffman with its tree, or Huffman with the last tree.
+            Need(p, 1, end);
+            int type = s[p] & 3, sf = s[p] >> 2 & 3, regen, csize = 0;
+            if (type < 2)
+            {
+                int hl = sf == 1 ? 2 : sf == 3 ? 3 : 1;
+                Need(p, hl, end);
+                regen = hl == 1 ? s[p] >> 3 : hl == 2 ? s[p] >> 4 | s[p + 1] << 4 : s[p] >> 4 | s[p + 1] << 4 | s[p + 2] << 12;
+                p += hl;
+            }
+            else
+            {
+                int hl = sf < 2 ? 3 : sf + 2, w = sf < 2 ? 10 : sf == 2 ? 14 : 18;
+                Need(p, hl, end);
+                long h = 0;
+                for (int i = hl - 1; i >= 0; i--) h = h << 8 | s[p + i];
+                regen = (int)(h >> 4) & ((1 << w) - 1);
+                csize = (int)(h >> (4 + w)) & ((1 << w) - 1);
+                p += hl;
+            }
+            if (regen > 1 << 17) throw Bad("too many literals");
+            var lit = new byte[regen];
+            if (type == 0)
+            {
+                Need(p, regen, end);
+                Buffer.BlockCopy(s, p, lit, 0, regen);
+                p += regen;
+            }
+            else if (type == 1)
+            {
+                Need(p, 1, end);
+                for (int i = 0; i < regen; i++) lit[i] = s[p];
+                p++;
+            }
+            else
+            {
+                Need(p, csize, end);
+                int q = p;
+                p += csize;
+                if (type == 2) huf = Huf(s, ref q, p);
+                else if (huf == null) throw Bad("no Huffman table to repeat");
+                if (sf == 0) HufStream(huf, s, q, p - q, lit, 0, regen);
+                else
+                {
+                    // Four streams: a jump table of the first three sizes, and a quarter of the
+                    // literals (rounded up) in each of the first three.
+                    Need(q, 6, p);
+                    int seg = (regen + 3) / 4, q0 = q + 6;
+                    int[] n = { s[q] | s[q + 1] << 8, s[q + 2] | s[q + 3] << 8, s[q + 4] | s[q + 5] << 8, 0 };
+                    n[3] = p - q0 - n[0] - n[1] - n[2];
+                    if (n[3] < 0 || 3 * seg > regen) throw Bad("bad jump table");
+                    for (int i = 0; i < 4; i++)
+                    {
+                        HufStream(huf, s, q0, n[i], lit, i * seg, i < 3 ? seg : regen - 3 * seg);
+                        q0 += n[i];
+                    }
+                }
+            }
+
+            // Sequences section.
+            Need(p, 1, end);
+            int ns = s[p++];
+            if (ns == 255)
+            {
+                Need(p, 2, end);
+                ns = s[p] + (s[p + 1] << 8) + 0x7F00;
+                p += 2;
+            }
+            else if (ns >= 128)
+            {
+                Need(p, 1, end);
+                ns = (ns - 128 << 8) + s[p++];
+            }
+            int lp = 0;
+            if (ns > 0)
+            {
+                Need(p, 1, end);
+                int modes = s[p++];
+                if ((modes & 3) != 0) throw Bad("reserved sequence bits");
+                for (int k = 0; k < 3; k++)
+                {
+                    int m = modes >> (6 - 2 * k) & 3;
+                    if (m == 0) tabs[k] = Predefined[k];
+                    else if (m == 1)
+                    {
+                        Need(p, 1, end);
+                        if (s[p] > MaxSym[k]) throw Bad("bad RLE symbol");
+                        tabs[k] = new FseTable { Log = 0, Sym = new[] { s[p++] }, Bits = new byte[1], Base = new int[1] };
+                    }
+                    else if (m == 2)
+                    {
+                        int used;
+                        tabs[k] = FseRead(s, p, end - p, MaxSym[k], MaxLog[k], out used);
+                        p += used;
+                    }
+                    else if (tabs[k] == null) throw Bad("no table to repeat");
+                }
+                FseTable ll = tabs[0], of = tabs[1], ml = tabs[2];
+                var br = new BackBits(s, p, end - p);
+                int sl = (int)br.Read(ll.Log), so = (int)br.Read(of.Log), sm = (int)br.Read(ml.Log);
+                for (int i = 0; i < ns; i++)
+                {
+                    int oc = of.Sym[so], mc = ml.Sym[sm], lc = ll.Sym[sl];
+                    long ov = (1L << oc) + (long)br.Read(oc);
+                    int mlen = mc < 32 ? mc + 3 : MLBase[mc - 32] + (int)br.Read(MLBits[mc - 32]);
+                    int llen = lc < 16 ? lc : LLBase[lc - 16] + (int)br.Read(LLBits[lc - 16]);
+                    long offset;
+                    if (ov > 3)
+                    {
+                        offset = ov - 3;
+                        rep[2] = rep[1];
+                        rep[1] = rep[0];
+                    }
+                    else
+                    {
+                        // Repeat offsets 1-3; with no literals they shift by one, and the
+                        // last one then means the most recent offset less one.
+                        int r = (int)ov - (llen == 0 ? 0 : 1);
+                        offset = r == 3 ? rep[0] - 1 : rep[r];
+                        if (r > 1) rep[2] = rep[1];
+                        if (r > 0) rep[1] = rep[0];
+                    }
+                    if (llen > regen - lp || mlen + llen > dEnd - dp) throw Bad("sequence too long");
+                    Buffer.BlockCopy(lit, lp, d, dp, llen);
+                    lp += llen;
+                    dp += llen;
+                    if (offset < 1 || offset > dp - d0) throw Bad("offset out of range");
+                    rep[0] = (int)offset;
+                    // Byte by byte, since a match may overlap its own output.
+                    for (int k = 0; k < mlen; k++, dp++) d[dp] = d[dp - offset];
+                    if (i < ns - 1)
+                    {
+                        sl = ll.Base[sl] + (int)br.Read(ll.Bits[sl]);
+                        sm = ml.Base[sm] + (int)br.Read(ml.Bits[sm]);
+                        so = of.Base[so] + (int)br.Read(of.Bits[so]);
+                    }
+                }
+                if (br.Off != 0) throw Bad("sequences do not fill their bitstream");
+            }
+            if (regen - lp > dEnd - dp) throw Bad("output too long");
+            Buffer.BlockCopy(lit, lp, d, dp, regen - lp);
+            return dp + regen - lp;
+        }
+
+        // Reads a Huffman tree description at q and builds its decoding table: each entry holds
+        // the symbol and code length for the next MaxBits bits of a stream.
+        static HufTable Huf(byte[] s, ref int q, int end)
+        {
+            Need(q, 1, end);
+            int hb = s[q++], nw = 0;
+            var w = new byte[256];
+            if (hb < 128)
+            {
+                // FSE-compressed weights: two states over one table take turns until the stream
+                // runs out, and the state not updated last gives the final weight.
+                Need(q, hb, end);
+                int used;
+                FseTable t = FseRead(s, q, hb, 11, 6, out used);
+                var br = new BackBits(s, q + used, hb - used);
+                int[] st = { (int)br.Read(t.Log), (int)br.Read(t.Log) };
+                for (int k = 0; ; k ^= 1)
+                {
+                    if (nw > 253) throw Bad("too many Huffman weights");
+                    w[nw++] = t.Sym[st[k]];
+                    st[k] = t.Base[st[k]] + (int)br.Read(t.Bits[st[k]]);
+                    if (br.Off < 0)
+                    {
+                        w[nw++] = t.Sym[st[k ^ 1]];
+                        break;
+                    }
+                }
+                q += hb;
+            }
+            else
+            {
+                nw = hb - 127;
+                Need(q, (nw + 1) / 2, end);
+                for (int i = 0; i < nw; i++) w[i] = (byte)(i % 2 == 0 ? s[q + i / 2] >> 4 : s[q + i / 2] & 15);
+                q += (nw + 1) / 2;
+            }
+            int sum = 0;
+            for (int i = 0; i < nw; i++)
+            {
+                if (w[i] > 11) throw Bad("bad Huffman weight");
+                if (w[i] > 0) sum += 1 << (w[i] - 1);
+            }
+            // The last weight is implied: it fills the sum up to the next power of two.
+            int max = HighBit(sum) + 1, left = (1 << max) - sum;
+            if (sum == 0 || max > 11 || (left & (left - 1)) != 0) throw Bad("bad Huffman weights");
+            w[nw++] = (byte)(HighBit(left) + 1);
+            var h = new HufTable { MaxBits = max, Sym = new byte[1 << max], Bits = new byte[1 << max] };
+            // Longest codes first; within one length, symbols in increasing order.
+            int at = 0;
+            for (int bits = max; bits >= 1; bits--)
+                for (int i = 0; i < nw; i++)
+                    if (w[i] > 0 && max + 1 - w[i] == bits)
+                        for (int k = 0; k < 1 << (max - bits); k++)
+                        {
+                            h.Sym[at] = (byte)i;
+                            h.Bits[at++] = (byte)bits;
+                        }
+            return h;
+        }
+
+        static void HufStream(HufTable h, byte[] s, int start, int len, byte[] o, int at, int n)
+        {
+            var br = new BackBits(s, start, len);
+            for (int i = 0; i < n; i++)
+            {
+                // Reads MaxBits ahead and gives back what the code did not use.
+                int v = (int)br.Read(h.MaxBits);
+                o[at + i] = h.Sym[v];
+                br.Off += h.MaxBits - h.Bits[v];
+            }
+            if (br.Off != 0) throw Bad("Huffman stream not used up");
+        }
+
+        // Reads an FSE table description (a forward bitstream) and builds its table; used is
+        // the whole bytes it took.
+        static FseTable FseRead(byte[] s, int p, int len, int maxSym, int maxLog, out int used)
+        {
+            long total = len * 8L, bp = 4;
+            int log = (int)ReadLE(s, p, len, 0, 4) + 5, remaining = 1 << log, sym = 0;
+            if (log > maxLog) throw Bad("accuracy log too large");
+            var prob = new int[maxSym + 1];
+            while (remaining > 0)
+            {
+                if (sym > maxSym) throw Bad("too many symbols");
+                // Small values take one bit less than the largest that could still fit.
+                int nb = HighBit(remaining + 1) + 1, low = (1 << (nb - 1)) - 1, max = (1 << nb) - 1 - (remaining + 1);
+                int v = (int)ReadLE(s, p, len, bp, (int)Math.Min(nb, total - bp));
+                if ((v & low) < max)
+                {
+                    v &= low;
+                    bp += nb - 1;
+                }
+                else
+                {
+                    if (v > low) v -= max;
+                    bp += nb;
+                }
+                // A probability of -1 stands for "less than one" and takes one cell.
+                int c = v - 1;
+                remaining -= c < 0 ? -c : c;
+                prob[sym++] = c;
+                // A zero is followed by 2-bit counts of further zeros, continued while they read 3.
+                if (c == 0)
+                    for (int r = 3; r == 3; bp += 2)
+                    {
+                        r = (int)ReadLE(s, p, len, bp, 2);
+                        sym += r;
+                    }
+            }
+            if (remaining != 0 || sym > maxSym + 1 || bp > total) throw Bad("bad FSE table");
+            used = (int)((bp + 7) / 8);
+            return Fse(prob, log);
+        }
+
+        // Spreads a distribution over 1 << log states: "less than one" symbols at the top, the
+        // others stepped through the rest, and each state's bits and baseline for the next one.
+        static FseTable Fse(int[] prob, int log)
+        {
+            int size = 1 << log, high = size - 1, pos = 0, step = (size >> 1) + (size >> 3) + 3;
+            var t = new FseTable { Log = log, Sym = new byte[size], Bits = new byte[size], Base = new int[size] };
+            var next = new int[prob.Length];
+            for (int i = 0; i < prob.Length; i++)
+            {
+                next[i] = prob[i] < 0 ? 1 : prob[i];
+                if (prob[i] < 0) t.Sym[high--] = (byte)i;
+            }
+            for (int i = 0; i < prob.Length; i++)
+                for (int k = 0; k < prob[i]; k++)
+                {
+                    t.Sym[pos] = (byte)i;
+                    do pos = (pos + step) & (size - 1); while (pos > high);
+                }
+            if (pos != 0) throw Bad("bad FSE distribution");
+            for (int i = 0; i < size; i++)
+            {
+                int n = next[t.Sym[i]]++;
+                t.Bits[i] = (byte)(log - HighBit(n));
+                t.Base[i] = (n << t.Bits[i]) - size;
+            }
+            return t;
+        }
+
+        static void Need(int p, int n, int end)
+        {
+            if (n < 0 || p + n > end) throw Bad("truncated");
+        }
+
+        static InvalidDataException Bad(string what)
+        {
+            return new InvalidDataException("zstd: " + what);
+        }
+    }
 }
