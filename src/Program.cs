@@ -667,8 +667,7 @@ namespace CtbArabic
             {
                 int hl = sf < 2 ? 3 : sf + 2, w = sf < 2 ? 10 : sf == 2 ? 14 : 18;
                 Need(p, hl, end);
-                long h = 0;
-                for (int i = hl - 1; i >= 0; i--) h = h << 8 | s[p + i];
+                long h = (long)ReadLE(s, p, hl, 0, 8 * hl);
                 regen = (int)(h >> 4) & ((1 << w) - 1);
                 csize = (int)(h >> (4 + w)) & ((1 << w) - 1);
                 p += hl;
