@@ -442,8 +442,9 @@ namespace CtbArabic
             for (int i = 0; i < args.Length; i++)
                 if (args[i] != "--game") list.Add(args[i]);
             // The child gets the resolved folder through --game, so it does not search again. Only
-            // the action flags are passed on.
-            var sb = new StringBuilder("--elevated --game \"" + game + "\"");
+            // the action flags are passed on. Trailing backslashes are doubled so that they do not
+            // escape the closing quote.
+            var sb = new StringBuilder("--elevated --game \"" + game + new string('\\', game.Length - game.TrimEnd('\\').Length) + "\"");
             if (Array.IndexOf(args, "--uninstall") >= 0) sb.Append(" --uninstall");
             if (Array.IndexOf(args, "--install") >= 0) sb.Append(" --install");
             if (quiet) sb.Append(" --quiet");
