@@ -438,9 +438,6 @@ namespace CtbArabic
             // write, it throws and exits with 1.
             if (Array.IndexOf(args, "--elevated") >= 0)
                 throw new UnauthorizedAccessException("no permission to write to the game folder");
-            var list = new List<string>();
-            for (int i = 0; i < args.Length; i++)
-                if (args[i] != "--game") list.Add(args[i]);
             // The child gets the resolved folder through --game, so it does not search again. Only
             // the action flags are passed on. Trailing backslashes are doubled so that they do not
             // escape the closing quote.
