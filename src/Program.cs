@@ -374,7 +374,7 @@ namespace CtbArabic
                 foreach (string value in new[] { "SteamPath", "InstallPath" })
                     try
                     {
-                        var v = Microsoft.Win32.Registry.GetValue(key, value, null) as string;
+                        var v = Registry.GetValue(key, value, null) as string;
                         // Steam stores these paths with forward slashes.
                         if (!string.IsNullOrEmpty(v)) libs.Add(v.Replace('/', '\\'));
                     }
