@@ -248,7 +248,7 @@ namespace CtbArabic
             for (int i = 0; i < p.OpCount; i++)
             {
                 byte b = pl[op++];
-                if (b == (byte)'C')
+                if (b == 'C')
                 {
                     long from = BitConverter.ToInt64(pl, op);
                     int n = BitConverter.ToInt32(pl, op + 8);
@@ -260,7 +260,7 @@ namespace CtbArabic
                     Buffer.BlockCopy(nw, (int)from, target, (int)outPos, n);
                     outPos += n;
                 }
-                else if (b == (byte)'L')
+                else if (b == 'L')
                 {
                     int n = BitConverter.ToInt32(pl, op);
                     op += 4;
